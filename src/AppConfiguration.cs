@@ -618,9 +618,9 @@ public class AppConfiguration {
         else {
             var validSuffixes = _appLang.ListImageFileSuffix.Select(s => s.TrimStart('.').ToLower()).ToList();
 
-            // The second test makes any format pass whenever "jpg" is among the language's image
-            // suffixes, so only a list without "jpg" falls back to png here.
-            if (!validSuffixes.Contains(fileFormat) && !validSuffixes.Contains("jpg"))
+            // The second test lets "jpeg" (normalised from "jpg" above) pass when the language's
+            // image suffixes hold "jpg"; any other unlisted format falls back to png.
+            if (!validSuffixes.Contains(fileFormat) && !(fileFormat == "jpeg" && validSuffixes.Contains("jpg")))
                 fileFormat = "png";
         }
 

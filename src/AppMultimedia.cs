@@ -23,9 +23,8 @@ namespace AIPowerPlus
 
             // 先关闭 → 打开 → 播放
             _mediaPlayer.Close(); // 先关闭当前媒体，释放资源
-            // A relative path that passes the existence check still throws here, because the Uri
-            // must be absolute.
-            _mediaPlayer.Open(new Uri(filePath, UriKind.Absolute));
+            // The Uri must be absolute, so a relative path is opened by its full path.
+            _mediaPlayer.Open(new Uri(Path.GetFullPath(filePath), UriKind.Absolute));
             _mediaPlayer.Play();
         }
 
