@@ -75,6 +75,23 @@ public class AppCommunication
     }
 
     /// <summary>
+    /// When the "api_base_url" setting is set, the request goes to that URL's scheme, host and
+    /// port, keeping its own path and query.
+    /// </summary>
+    private Task<HttpResponseMessage> SendAsync(HttpRequestMessage request)
+    {
+        string apiBaseUrl = _appConfiguration.ReadConfig("api_base_url");
+        if (!string.IsNullOrEmpty(apiBaseUrl) && request.RequestUri is not null)
+        {
+            var baseUri = new Uri(apiBaseUrl);
+            request.RequestUri = new UriBuilder(request.RequestUri)
+                { Scheme = baseUri.Scheme, Host = baseUri.Host, Port = baseUri.Port }.Uri;
+        }
+
+        return HttpClient.SendAsync(request);
+    }
+
+    /// <summary>
     /// Every exception becomes a result whose second element is the message and whose third is
     /// "error", so callers must inspect that field instead of catching exceptions. The fourth
     /// element holds a file path for audio and images and is empty for chat.
@@ -142,7 +159,7 @@ public class AppCommunication
 
         request.Content = new StringContent(requestBody.ToString(), Encoding.UTF8, "application/json");
 
-        var response = await HttpClient.SendAsync(request);
+        var response = await SendAsync(request);
         // The error body is read only on failure. On success the body is streamed straight into
         // the file without being buffered as a string.
         if (!response.IsSuccessStatusCode)
@@ -212,7 +229,7 @@ public class AppCommunication
 
         request.Content = new StringContent(requestBody.ToString(), Encoding.UTF8, "application/json");
 
-        var response = await HttpClient.SendAsync(request);
+        var response = await SendAsync(request);
         var responseString = await response.Content.ReadAsStringAsync();
 
         if (!response.IsSuccessStatusCode)
@@ -350,7 +367,7 @@ public class AppCommunication
 
         request.Content = new StringContent(requestBody.ToString(), Encoding.UTF8, "application/json");
 
-        var response = await HttpClient.SendAsync(request);
+        var response = await SendAsync(request);
         var responseString = await response.Content.ReadAsStringAsync();
 
         // Unlike TTS, the image paths return errors as values instead of throwing.
@@ -466,7 +483,7 @@ public class AppCommunication
 
         request.Content = new StringContent(requestBody.ToString(), Encoding.UTF8, "application/json");
 
-        var response = await HttpClient.SendAsync(request);
+        var response = await SendAsync(request);
         var responseString = await response.Content.ReadAsStringAsync();
 
         if (!response.IsSuccessStatusCode) return (responseString, "error", string.Empty);
@@ -512,7 +529,7 @@ public class AppCommunication
             return ("Configuration error or API key missing.", "error");
         }
 
-        var response = await HttpClient.SendAsync(request);
+        var response = await SendAsync(request);
         var responseString = await response.Content.ReadAsStringAsync();
 
         if (!response.IsSuccessStatusCode)
