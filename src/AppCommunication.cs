@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -549,9 +550,10 @@ public class AppCommunication
         string aiGuidelinesContext = aiGuidelinesContent;
 
         // A missing or unparsable temperature leaves aiModelTemperature at 0, and that 0 is sent
-        // to whichever provider is chosen.
+        // to whichever provider is chosen. The stored value is read with a '.' decimal point
+        // whatever the current culture.
         _ = double.TryParse(_appConfiguration.ReadAiRoleConfig(_data.AiRole, "ai_model_temperature"),
-            out double aiModelTemperature);
+            NumberStyles.Float, CultureInfo.InvariantCulture, out double aiModelTemperature);
 
         // One random suffix is shared by every tag in the prompt and is returned to the caller,
         // because ParseOutputAndExplanation must look for exactly the same tag names in the reply.

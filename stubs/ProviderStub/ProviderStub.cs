@@ -63,6 +63,8 @@ public static class ProviderStub {
         switch (path) {
             case "/v1/chat/completions": {
                 var prompt = UserContent(body["messages"]);
+                if (OutOfRange(body["temperature"], 2))
+                    return Error("temperature must be between 0 and 2");
                 return prompt == "" ? Error("messages must not be empty") : Json(new JsonObject {
                     ["choices"] = new JsonArray(new JsonObject {
                         ["message"] = new JsonObject { ["role"] = "assistant", ["content"] = ChatReply(prompt) }
@@ -71,6 +73,8 @@ public static class ProviderStub {
             }
             case "/v1/messages": {
                 var prompt = UserContent(body["messages"]);
+                if (OutOfRange(body["temperature"], 1))
+                    return Error("temperature must be between 0 and 1");
                 return prompt == "" ? Error("messages must not be empty") : Json(new JsonObject {
                     ["content"] = new JsonArray(new JsonObject { ["type"] = "text", ["text"] = ChatReply(prompt) })
                 });
@@ -100,6 +104,8 @@ public static class ProviderStub {
             var text = Text(body["contents"]?[0]?["parts"]?[0]?["text"]);
             if (text == "")
                 return Error("contents must not be empty");
+            if (OutOfRange(body["generationConfig"]?["temperature"], 2))
+                return Error("temperature must be between 0 and 2");
 
             var parts = Text(body["generationConfig"]?["responseModalities"]?[0]) switch {
                 "AUDIO" => new JsonArray(InlineData("audio/L16;codec=pcm;rate=24000", Pcm(text))),
@@ -119,6 +125,12 @@ public static class ProviderStub {
 
     private static string Text(JsonNode? node) {
         return node?.GetValue<string>() ?? "";
+    }
+
+    // The providers refuse a temperature outside their range; an absent one takes their default.
+    private static bool OutOfRange(JsonNode? temperature, double max) {
+        var value = temperature?.GetValue<double>() ?? 0;
+        return value < 0 || value > max;
     }
 
     // The content of the last user message

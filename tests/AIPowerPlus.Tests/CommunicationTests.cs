@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
@@ -62,6 +63,21 @@ public class CommunicationTests : ConfigTestBase, IClassFixture<ProviderStubFixt
         var result = await Run("translator", model, provider, "text", "Keep it formal.", "Hello, world");
 
         Assert.Equal(("translator", "Hello, world", "Keep it formal.", ""), result);
+    }
+
+    [Fact]
+    public async Task StoredTemperatureIsReadAlikeUnderACommaDecimalCulture() {
+        Config.SaveAiRoleConfig("translator", "ai_model_temperature", "0.7");
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try {
+            var result = await Run("translator", "gpt-4o", "openai", "text", "Keep it formal.", "Hello, world");
+
+            Assert.Equal(("translator", "Hello, world", "Keep it formal.", ""), result);
+        }
+        finally {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]
