@@ -116,8 +116,8 @@ public class AppCommunication
             
             if (_data.AiRole == "image_generation")
             {
-                var (MainMessage, ExtraMessage, AudioPath) = await ProcessImageGenerationRequest();
-                return (_data.AiRole, MainMessage, ExtraMessage, AudioPath);
+                var (mainMessage, extraMessage, imagePath) = await ProcessImageGenerationRequest();
+                return (_data.AiRole, mainMessage, extraMessage, imagePath);
             }
             
             var (output, explanation) = await ProcessChatRequest();
@@ -268,7 +268,7 @@ public class AppCommunication
         return timestampedPath;
     }
 
-    private async Task<(string Output, string Explanation, string AudioPath)> ProcessImageGenerationRequest()
+    private async Task<(string Output, string Explanation, string ImagePath)> ProcessImageGenerationRequest()
     {
         string provider = _appConfiguration.FindModelProvider(_data.AiModel);
         if (provider == "google_gemini")
@@ -299,7 +299,7 @@ public class AppCommunication
         }
     }
     
-    private async Task<(string Output, string Explanation, string AudioPath)> ProcessGeminiImageGenerationRequest()
+    private async Task<(string Output, string Explanation, string ImagePath)> ProcessGeminiImageGenerationRequest()
     {
         var apiKey = _appConfiguration.ReadConfig("gemini_api_key");
         if (string.IsNullOrEmpty(apiKey))
@@ -380,7 +380,7 @@ public class AppCommunication
         return ParseGeminiImageGenerationReply(responseString, _data.AiModel);
     }
 
-    private (string Output, string Explanation, string AudioPath) ParseGeminiImageGenerationReply(string responseString,
+    private (string Output, string Explanation, string ImagePath) ParseGeminiImageGenerationReply(string responseString,
         string modelName)
     {
         var responseJson = JsonNode.Parse(responseString);
@@ -428,7 +428,7 @@ public class AppCommunication
         }
     }
 
-    private async Task<(string Output, string Explanation, string AudioPath)> ProcessOpenaiImageGenerationRequest()
+    private async Task<(string Output, string Explanation, string ImagePath)> ProcessOpenaiImageGenerationRequest()
     {
         string? apiKey = _appConfiguration.ReadConfig("openai_api_key");
         if (string.IsNullOrEmpty(apiKey)) throw new Exception("OpenAI API key not found.");
@@ -491,7 +491,7 @@ public class AppCommunication
         return ParseImageGenerationReply(responseString);
     }
 
-    private (string Output, string Explanation, string AudioPath) ParseImageGenerationReply(string responseString)
+    private (string Output, string Explanation, string ImagePath) ParseImageGenerationReply(string responseString)
     {
         var responseJson = JsonNode.Parse(responseString);
         // Only the first image is read, which matches the request for n = 1.
