@@ -10,7 +10,6 @@ using System.Text.RegularExpressions;
 namespace AIPowerPlus;
 
 public class AppCommunication
-
 {
     public struct DataCommunication
     {
@@ -430,7 +429,7 @@ public class AppCommunication
 
     private async Task<(string Output, string Explanation, string ImagePath)> ProcessOpenaiImageGenerationRequest()
     {
-        string? apiKey = _appConfiguration.ReadConfig("openai_api_key");
+        var apiKey = _appConfiguration.ReadConfig("openai_api_key");
         if (string.IsNullOrEmpty(apiKey)) throw new Exception("OpenAI API key not found.");
 
         var request = new HttpRequestMessage(HttpMethod.Post, "https://api.openai.com/v1/images/generations");
